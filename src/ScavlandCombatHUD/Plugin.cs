@@ -61,7 +61,7 @@ public sealed class Plugin : BaseUnityPlugin {
             Logger.LogInfo("Combat HUD 0.2.1 + Reload enabled: native cursor magazine/phase indicator; incoming damage + player HP for 2s; MISS after completed incoming attacks. Enemy visible-hit receipts/CRIT remain 1.1s. BepInEx 6 / checked 0.8.17.");
         } catch (Exception error) {
             // Removes any patches already applied under PluginId before the failure.
-            if (harmony != null) harmony.UnpatchSelf();
+            if (harmony != null) harmony.UnpatchAll(harmony.Id);
             Logger.LogError("Combat HUD could not start: " + error);
         }
     }
@@ -73,7 +73,7 @@ public sealed class Plugin : BaseUnityPlugin {
         // early.
         ready = false;
         SceneManager.sceneUnloaded -= OnSceneUnloaded;
-        if (harmony != null) harmony.UnpatchSelf();
+        if (harmony != null) harmony.UnpatchAll(harmony.Id);
         bars.Clear();
         popups.Clear();
         PartialCover.Clear();
