@@ -16,6 +16,10 @@ public static class Program {
         CameraManager.MainCamera = camera;
         new GameObject("GameManager").AddComponent<GameManager>();
         new GameObject("UIManager").AddComponent<UIManager>();
+        return CreatePlayer();
+    }
+
+    public static PlayerController CreatePlayer() {
         var player = new GameObject("Player");
         player.AddComponent<Rigidbody2D>();
         var health = player.AddComponent<PlayerHealth>();
