@@ -123,7 +123,7 @@ public class Camera : Behaviour {
 }
 
 public static class Time {
-    public static float time, unscaledTime, deltaTime, timeScale = 1f;
+    public static float time, unscaledTime, timeScale = 1f;
     public static int frameCount;
 }
 
@@ -137,8 +137,7 @@ public static class EngineLoop {
     // returns what OnGUI drew.
     public static List<GUI.Drawn> Frame(float seconds) {
         Time.frameCount++;
-        Time.deltaTime = seconds * Time.timeScale;
-        Time.time += Time.deltaTime;
+        Time.time += seconds * Time.timeScale;
         Time.unscaledTime += seconds;
         GUI.drawn.Clear();
         foreach (var message in new[] { "Update", "LateUpdate", "OnGUI" }) {

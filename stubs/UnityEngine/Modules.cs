@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 namespace UnityEngine {
-public enum EventType { Repaint, Layout }
+public enum EventType { Repaint }
 public enum TextAnchor { UpperLeft, MiddleCenter }
 public enum FontStyle { Normal, Bold }
 public enum TextClipping { Overflow, Clip }
@@ -166,7 +166,6 @@ public class Animator : Behaviour {
     public bool IsInTransition(int layer) => false;
     public void SetFloat(string name, float value) => parameters[name] = value;
     public float GetFloat(string name) => parameters.GetValueOrDefault(name);
-    public void SetBool(string name, bool value) => parameters[name] = value ? 1f : 0f;
     public bool GetBool(string name) => GetFloat(name) != 0f;
 }
 }
