@@ -115,6 +115,15 @@ public class CombatHudTests {
         pellets[2].ReturnToPool();
         Assert.Equal(2, Frame().Count(d => d.Text == "MISS"));
         Frame(1.2f);
+        volley = new PelletVolley(2);
+        pellets = Enumerable.Range(0, 2).Select(_ => Shoot(enemy, 5f, volley)).ToList();
+        pellets[0].gameObject.SetActive(false);
+        pellets.ForEach(pellet => pellet.ReturnToPool());
+        Assert.False(Miss());
+        shot = Shoot(enemy, 5f);
+        shot.SetUp(5f, new PelletVolley(1), enemy);
+        shot.ReturnToPool();
+        Assert.True(Miss());
 
         var melee = enemy.AddComponent<DamageDealer>();
         melee.Owner = enemy;

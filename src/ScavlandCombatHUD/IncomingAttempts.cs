@@ -152,8 +152,13 @@ namespace ScavlandCombatHUD
         {
             Attempt attempt; if (!shots.TryGetValue(shot, out attempt)) return;
             shots.Remove(shot); RemoveContact(attempt);
-            // Disabling a single pellet cancels its whole volley.
-            Attempt volley; if (shot.Volley != null && volleys.TryGetValue(shot.Volley, out volley)) volley.Result.Cancelled = true;
+            // Disabling a single pellet cancels its whole volley. A pellet disabled before any other
+            // ended stands for its volley, as in ShotFinished; a shot that SetUp starts again is
+            // still active, and its new volley is left alone.
+            Attempt volley = null;
+            if (shot.Volley != null && !volleys.TryGetValue(shot.Volley, out volley) && !shot.gameObject.activeInHierarchy && volleys.Count < 128)
+                volleys[shot.Volley] = volley = attempt;
+            if (volley != null) volley.Result.Cancelled = true;
         }
 
         internal static Attempt ShotFinished(Projectile shot)
