@@ -1,57 +1,160 @@
 using System;
+using System.Collections.Generic;
 
-namespace ScavlandReloadHUD {
-internal sealed class ReloadSample {
-    internal string Stage; internal double Progress, Clip, Rate, ReloadRate, AnimatorRate, Get, Insert, Close, InsertEvent;
-    internal int Capacity, Ammo, Available; internal bool Pump, NeedsRacking, StopAfterInsert;
-}
+namespace ScavlandReloadHUD;
 
-internal static class ReloadMath {
-    /// <summary>
-    /// Filled share of the magazine, clamped to 0..1; zero capacity gives 0. 7 of 20 gives 0.35.
-    /// </summary>
-    internal static double Fraction(int capacity, int ammo) {
-        return capacity <= 0 ? 0 : Math.Max(0, Math.Min(1, (double)ammo / capacity));
-    }
-    /// <summary>
-    /// x stays 52*scale from either edge. Cursor offsetY moves down while head offsets move up,
-    /// hence the sign flip.
-    /// </summary>
-    internal static HudPosition Place(double x, double y, double width, double height, double scale, bool cursor,
-        double offsetX, double offsetY, double textHeight) {
-        double margin=52*scale;
-        return new HudPosition {
-            X=Math.Max(margin,Math.Min(width-margin,x+offsetX*scale)),
-            Y=Math.Max(textHeight+16*scale,Math.Min(height-4*scale,y+(cursor?offsetY:-offsetY)*scale))
-        };
-    }
-    /// <summary>
-    /// Full is green, above 35% yellow, otherwise red. Using long avoids overflow; 7 of 20 gives
-    /// 700 vs 700, so red.
-    /// </summary>
-    internal static MagazineLamp Lamp(int capacity, int ammo) {
-        if(capacity<=0||ammo<0) return MagazineLamp.Hidden;
-        if(ammo>=capacity) return MagazineLamp.Green;
-        if(ammo*100L>capacity*35L) return MagazineLamp.Yellow;
-        return MagazineLamp.Red;
-    }
-    /// <summary>
-    /// Seconds left, or -1 if unknown. Single-round stages add further inserts plus Close. With
-    /// capacity 5, ammo 2 and plenty in inventory, an insert before its event leaves 2 more.
-    /// </summary>
-    internal static double Remaining(ReloadSample s) {
-        if(s==null||s.Rate<=0||s.ReloadRate<=0||s.AnimatorRate<=0||s.Clip<=0||double.IsNaN(s.Progress)) return -1;
-        bool insert=s.Stage=="BoltInsertCartridge"||s.Stage=="PumpInsertCartridge";
-        double end=s.Stage=="PumpGetCartridge"?0.7457627058029175:1.0;
-        double current=Math.Max(0,end-Math.Max(0,s.Progress))*s.Clip/s.Rate;
-        if(s.Stage=="Reload"||s.Stage=="BoltRackIn"||s.Stage=="CycleAfterReload"||s.Stage=="MoveHandsToRestPosition") return current;
-        int inserts=Math.Max(0,Math.Min(Math.Max(0,s.Capacity-s.Ammo),s.Available));
-        if(insert&&s.Progress*s.Clip<s.InsertEvent) inserts=Math.Max(0,inserts-1);
-        if(s.StopAfterInsert) inserts=0;
-        double closeRate=s.Pump&&s.NeedsRacking?s.AnimatorRate:s.ReloadRate;
-        double locked=inserts*s.Insert/s.ReloadRate+s.Close/closeRate;
-        if(s.Stage=="BoltRackOut") locked+=s.Get/s.ReloadRate;
-        return insert||s.Stage=="BoltRackOut"||s.Stage=="BoltGetCartridge"||s.Stage=="PumpGetCartridge"?current+locked:-1;
-    }
-}
-}
+internal struct PhaseEvent
+        {
+            internal string Name;
+            internal double Time;
+        }
+
+internal struct PhaseSpan
+        {
+            internal string Name;
+            internal double Start, End;
+        }
+
+internal struct PhaseSample
+        {
+            internal string Name;
+            internal int Index, Count;
+            internal double Remaining, Progress;
+        }
+
+internal struct ReloadDisplay
+        {
+            internal bool Loading;
+            internal double Remaining, ReloadProgress, LoadProgress;
+        }
+
+internal static class ReloadPhases
+        {
+            /// <summary>
+            /// Returns Remaining -1 when no stage timing is known, and the HUD should treat that as
+            /// nothing to show.
+            /// </summary>
+            internal static ReloadDisplay Display(ReloadSample s, PhaseSpan[] magazine)
+            {
+                PhaseSample phase = Current(s, magazine);
+                if (phase.Remaining < 0d) return new ReloadDisplay { Remaining = -1d };
+                double z = s.Stage == "Cycle" ? phase.Remaining : ReloadMath.Remaining(s);
+                if (z < 0d) return new ReloadDisplay { Remaining = -1d };
+                if (s.Stage == "Reload")
+                {
+                    // The load part starts at the first Chamber, Close or Finish span. With none,
+                    // it starts at the clip end, so Loading stays false and LoadProgress stays 0.
+                    double loadStart = s.Clip;
+                    foreach (PhaseSpan part in magazine)
+                        if (part.Name == "Chamber" || part.Name == "Close" || part.Name == "Finish")
+                        {
+                            loadStart = part.Start;
+                            break;
+                        }
+                    // This is the position in clip seconds. For example, with Clip 3, load start 2
+                    // and Progress 0.5, loaded is 1.5, ReloadProgress is 0.75 and LoadProgress is
+                    // 0.
+                    double loaded = Unit(s.Progress) * s.Clip;
+                    return new ReloadDisplay
+                    {
+                        Remaining = z,
+                        Loading = loadStart < s.Clip && loaded >= loadStart,
+                        ReloadProgress = loadStart <= 0d ? 1d : Unit(loaded / loadStart),
+                        LoadProgress = loadStart >= s.Clip ? 0d : Unit((loaded - loadStart) / (s.Clip - loadStart))
+                    };
+                }
+                // Outside the magazine clip, everything after the load step counts as loading.
+                bool complete = s.Stage == "Cycle" || phase.Name == "Chamber" || phase.Name == "Close" || phase.Name == "Finish";
+                return new ReloadDisplay
+                {
+                    Remaining = z,
+                    Loading = complete,
+                    ReloadProgress = complete ? 1d : ReloadMath.Fraction(s.Capacity, s.Ammo),
+                    LoadProgress = complete ? Unit(s.Progress) : 0d
+                };
+            }
+            static double Unit(double value) => Math.Max(0d, Math.Min(1d, value));
+
+            internal static PhaseSpan[] Magazine(double length, PhaseEvent[] events)
+            {
+                // A value of -1 marks an event as absent. A later event with the same name
+                // overwrites an earlier one, but rack keeps the latest time.
+                double removed = -1d, barrel = -1d, ready = -1d, reloadReady = -1d, rack = -1d;
+                foreach (PhaseEvent ev in events)
+                {
+                    if (ev.Time < 0d || ev.Time > length) continue;
+                    if (ev.Name == "ReloadFullMagazine") removed = ev.Time;
+                    if (ev.Name == "DetachBarrel" || ev.Name == "DetachBeltHoldingPawl") barrel = ev.Time;
+                    if (ev.Name == "AttachBarrel" || ev.Name == "AttachBeltHoldingPawl") ready = ev.Time;
+                    if (ev.Name == "ReloadReady") reloadReady = ev.Time;
+                    if (ev.Name == "PlayRackOutSound" || ev.Name == "PlayRackInSound") rack = Math.Max(rack, ev.Time);
+                }
+                var phases = new List<PhaseSpan>();
+                double start = 0d;
+                // Without a magazine-swap event after time 0, the whole clip is one Reload span.
+                if (removed <= 0d) { Add(phases, ref start, length, "Reload"); return phases.ToArray(); }
+                if (barrel > 0d && barrel < removed) Add(phases, ref start, barrel, "Open");
+                Add(phases, ref start, removed, "Reload");
+                // For example, with length 4, removed 1.5, ready 2.5 and no rack, the spans are
+                // Reload 0 to 1.5, Close 1.5 to 2.5 and Finish 2.5 to 4.
+                if (ready > removed) Add(phases, ref start, ready, "Close");
+                if (rack > removed && reloadReady > start && reloadReady < length) { Add(phases, ref start, reloadReady, "Chamber"); Add(phases, ref start, length, "Finish"); }
+                else Add(phases, ref start, length, rack > removed ? "Chamber" : "Finish");
+                return phases.ToArray();
+            }
+
+            static void Add(List<PhaseSpan> phases, ref double start, double end, string name)
+            {
+                // Spans shorter than 0.0001 are dropped without moving start, so the spans stay
+                // contiguous from 0 and never have zero width.
+                if (end <= start + 0.0001) return;
+                phases.Add(new PhaseSpan { Name = name, Start = start, End = end });
+                start = end;
+            }
+
+            internal static PhaseSample At(PhaseSpan[] phases, double normalized, double length, double rate)
+            {
+                if (phases == null || phases.Length == 0 || rate <= 0d || double.IsNaN(normalized))
+                    return new PhaseSample { Remaining = -1d };
+                double at = Math.Max(0d, Math.Min(1d, normalized)) * length;
+                int index = 0;
+                while (index < phases.Length - 1 && at >= phases[index].End - 0.000001) index++;
+                PhaseSpan part = phases[index];
+                return new PhaseSample
+                {
+                    Name = part.Name,
+                    Index = index,
+                    Count = phases.Length,
+                    Remaining = Math.Max(0d, part.End - at) / rate,
+                    Progress = Math.Max(0d, Math.Min(1d, (at - part.Start) / (part.End - part.Start)))
+                };
+            }
+
+            internal static PhaseSample Current(ReloadSample s, PhaseSpan[] magazine)
+            {
+                if (s.Stage == "Reload") return At(magazine, s.Progress, s.Clip, s.Rate);
+                if (s.Stage == "Cycle") return new PhaseSample
+                {
+                    Name = "Chamber", Index = 0, Count = 1,
+                    Remaining = s.Rate <= 0d ? -1d : Math.Max(0d, 1d - s.Progress) * s.Clip / s.Rate,
+                    Progress = Math.Max(0d, Math.Min(1d, s.Progress))
+                };
+                double remaining = ReloadMath.Remaining(s);
+                if (remaining < 0d) return new PhaseSample { Remaining = -1d };
+                bool opening = s.Stage == "BoltRackOut";
+                bool closing = s.Stage == "BoltRackIn" || s.Stage == "CycleAfterReload" || s.Stage == "MoveHandsToRestPosition";
+                // Pump weapons use two phases (load, finish). Others use three (open, load,
+                // close).
+                int index = s.Pump ? (closing ? 1 : 0) : opening ? 0 : closing ? 2 : 1;
+                if (opening) remaining = Math.Max(0d, 1d - s.Progress) * s.Clip / s.Rate;
+                else if (!closing) remaining = Math.Max(0d, remaining - s.Close / (s.Pump && s.NeedsRacking ? s.AnimatorRate : s.ReloadRate));
+                return new PhaseSample
+                {
+                    Name = opening ? "Open" : closing ? (s.Pump && s.NeedsRacking ? "Chamber" : s.Pump ? "Finish" : "Close") : "Load",
+                    Index = index,
+                    Count = s.Pump ? 2 : 3,
+                    Remaining = remaining,
+                    Progress = opening || closing ? Math.Max(0d, Math.Min(1d, s.Progress)) : ReloadMath.Fraction(s.Capacity, s.Ammo)
+                };
+            }
+        }
