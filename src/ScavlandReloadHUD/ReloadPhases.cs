@@ -38,8 +38,8 @@ internal static class ReloadPhases
             {
                 PhaseSample phase = Current(s, magazine);
                 if (phase.Remaining < 0d) return new ReloadDisplay { Remaining = -1d };
-                double z = s.Stage == "Cycle" ? phase.Remaining : ReloadMath.Remaining(s);
-                if (z < 0d) return new ReloadDisplay { Remaining = -1d };
+                double remaining = s.Stage == "Cycle" ? phase.Remaining : ReloadMath.Remaining(s);
+                if (remaining < 0d) return new ReloadDisplay { Remaining = -1d };
                 if (s.Stage == "Reload")
                 {
                     // The load part starts at the first Chamber, Close or Finish span. With none,
@@ -57,7 +57,7 @@ internal static class ReloadPhases
                     double loaded = Unit(s.Progress) * s.Clip;
                     return new ReloadDisplay
                     {
-                        Remaining = z,
+                        Remaining = remaining,
                         Loading = loadStart < s.Clip && loaded >= loadStart,
                         ReloadProgress = loadStart <= 0d ? 1d : Unit(loaded / loadStart),
                         LoadProgress = loadStart >= s.Clip ? 0d : Unit((loaded - loadStart) / (s.Clip - loadStart))
@@ -67,7 +67,7 @@ internal static class ReloadPhases
                 bool complete = s.Stage == "Cycle" || phase.Name == "Chamber" || phase.Name == "Close" || phase.Name == "Finish";
                 return new ReloadDisplay
                 {
-                    Remaining = z,
+                    Remaining = remaining,
                     Loading = complete,
                     ReloadProgress = complete ? 1d : ReloadMath.Fraction(s.Capacity, s.Ammo),
                     LoadProgress = complete ? Unit(s.Progress) : 0d

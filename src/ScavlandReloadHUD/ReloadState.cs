@@ -1,6 +1,3 @@
-using BepInEx.Configuration;
-using UnityEngine;
-
 namespace ScavlandReloadHUD;
 
 internal struct HudPosition { internal double X, Y; }
