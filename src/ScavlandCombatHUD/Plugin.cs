@@ -215,10 +215,10 @@ public sealed class Plugin : BaseUnityPlugin {
 
         if (!elimination && health != null && !health.IsDead && health.CurrentValue > 0f &&
             health.gameObject.activeInHierarchy && visibility != null && visibility.CanShow()) {
-            bool bind = false;
-            for (int i = 0; i < bars.Count; i++) if (bars[i].Health == health) { bind = true; break; }
+            bool bound = false;
+            for (int i = 0; i < bars.Count; i++) if (bars[i].Health == health) { bound = true; break; }
             // A bar keeps the stable target Transform.
-            if (!bind) {
+            if (!bound) {
                 if (bars.Count >= MaxBars) bars.RemoveAt(0);
                 bars.Add(new Bar { Health = health, Target = target, Visibility = visibility,
                                    LocalAnchor = target != null ? target.InverseTransformPoint(position) : Vector3.zero });
